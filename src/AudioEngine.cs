@@ -32,6 +32,10 @@ internal sealed class AudioEngine
         if (string.IsNullOrWhiteSpace(_mic))
             _mic = "@DEFAULT_SOURCE@";
 
+        // Loopbacks stay loaded when the program exits, so those from the mic that an earlier run
+        // (or call) left are unloaded and their ids forgotten before this run loads its own.
+        UnloadLoopbacksMatching($"source={_mic} ");
+        _micLoopId = _hearSelfId = -1;
         StartMicToCable();
     }
 

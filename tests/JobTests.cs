@@ -15,6 +15,7 @@ public class JobTests
         var stale = new[]
         {
             Pactl("load-module", "module-loopback", "source=SoundMod.monitor", "sink=speakers").Trim(),
+            Pactl("load-module", "module-loopback", "source=mic", "sink=SoundMod", "latency_msec=40").Trim(),
         };
 
         Start();
