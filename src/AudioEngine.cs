@@ -105,6 +105,8 @@ internal sealed class AudioEngine
         {
             if (!SpamMode)
                 StopAllNoLock();
+            // Spam mode stops no player, so those that have ended are disposed and dropped here.
+            _playing.RemoveAll(p => { if (!p.HasExited) return false; p.Dispose(); return true; });
 
             // The non-short-circuit "|" always starts both players, and the result is true if
             // either one started.
@@ -152,6 +154,7 @@ internal sealed class AudioEngine
             // being killed.
             try { if (!p.HasExited) p.Kill(entireProcessTree: true); }
             catch { /* ignore */ }
+            p.Dispose();
         }
 
         _playing.Clear();

@@ -163,9 +163,10 @@ internal static class Program
 
     private static void PushInitialState()
     {
-        if (_initPushed)
+        // The delayed task and the first message can get here at once, so the flag is swapped
+        // atomically.
+        if (Interlocked.Exchange(ref _initPushed, true))
             return;
-        _initPushed = true;
 
         Push("SMCallback.setVersion('4.20.1 (linux preview)')");
         Push("SMCallback.setUser({name:'Linux Preview', initials:'L', hasNova:false, isLoggedIn:true})");
