@@ -66,9 +66,9 @@ internal static class Program
                     if (!Sounds.TryGetValue(id, out var snd))
                         break;
                     var ok = Engine.PlaySound(snd.Path);
-                    // J turns text into a quoted, escaped JSON string literal so it can be
-                    // embedded in the script.
-                    Push($"SMCallback.setNowPlaying({J(snd.Name)},{J(ok ? "Playing via cable" : "Failed")},0,'','')");
+                    // JsonString turns text into a quoted, escaped JSON string literal so it can
+                    // be embedded in the script.
+                    Push($"SMCallback.setNowPlaying({JsonString(snd.Name)},{JsonString(ok ? "Playing via cable" : "Failed")},0,'','')");
                     break;
                 }
                 case "sm_stop":
@@ -112,8 +112,8 @@ internal static class Program
         switch (key)
         {
             case "vbVolume":
-                if (int.TryParse(val, out var v2))
-                    Engine.SetCableVolume(v2);
+                if (int.TryParse(val, out var vb))
+                    Engine.SetCableVolume(vb);
                 break;
             case "micVolume":
                 if (int.TryParse(val, out var mv))
@@ -172,7 +172,7 @@ internal static class Program
         Push("SMCallback.setUser({name:'Linux Preview', initials:'L', hasNova:false, isLoggedIn:true})");
 
         var soundJson = string.Join(",", Sounds.Select(kv =>
-            $"{{id:{J(kv.Key)},name:{J(kv.Value.Name)},duration:'0:01',durationSec:1}}"));
+            $"{{id:{JsonString(kv.Key)},name:{JsonString(kv.Value.Name)},duration:'0:01',durationSec:1}}"));
         Push($"SMCallback.setSounds([{soundJson}])");
 
         string Get(string key, string def) =>
@@ -224,7 +224,7 @@ internal static class Program
         catch { /* ignore */ }
     }
 
-    private static string J(string s) => JsonSerializer.Serialize(s);
+    private static string JsonString(string s) => JsonSerializer.Serialize(s);
 
     private static void Push(string js)
     {
