@@ -20,11 +20,11 @@ internal sealed class AudioEngine
         // no listed line contains "SoundMod".
         if (!Pactl("list", "short", "sinks").Contains(Cable))
             Pactl("load-module", "module-null-sink",
-                "sink_name=SoundMod",
+                $"sink_name={Cable}",
                 "sink_properties=device.description=SoundMod-Cable");
 
         // do not loop SoundMod monitor back to mic — only physical mic into SoundMod
-        UnloadLoopbacksMatching("source=SoundMod.monitor");
+        UnloadLoopbacksMatching($"source={Cable}.monitor");
 
         // Pactl returns an empty string on any failure, so this falls back to the
         // "@DEFAULT_SOURCE@" placeholder.
@@ -49,7 +49,7 @@ internal sealed class AudioEngine
         // later.
         _ = int.TryParse(
             Pactl("load-module", "module-loopback",
-                $"source={_mic}", "sink=SoundMod", "latency_msec=40").Trim(),
+                $"source={_mic}", $"sink={Cable}", "latency_msec=40").Trim(),
             out _micLoopId);
     }
 
