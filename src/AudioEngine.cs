@@ -162,8 +162,7 @@ internal sealed class AudioEngine
 
     private void UnloadLoopbacksMatching(string needle)
     {
-        var list = Pactl("list", "short", "modules");
-        foreach (var line in list.Split('\n'))
+        foreach (var line in Pactl("list", "short", "modules").Split('\n'))
         {
             if (!line.Contains("module-loopback")) continue;
             if (!line.Contains(needle)) continue;
